@@ -11,6 +11,8 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.AI;
 
+[assembly: MelonInfo(typeof(Gunshy.GunshyMod), "Gunshy", "1.0.0", null)]
+
 namespace Gunshy
 {
     /// <summary>
