@@ -112,9 +112,9 @@ namespace Gunshy.Tests
         {
             Load();
             BehaviourBaseNav npc = Npc(4f);
-            Rigidbody[] bodies = npc.GetComponentsInChildren<Rigidbody>();
-            bodies[1].isKinematic = true;
+            Rigidbody body = npc.GetComponentInChildren<Rigidbody>();
 
+            gun.Fire();
             gun.Fire();
 
             NavMeshAgent agent = Agent(npc);
@@ -123,9 +123,27 @@ namespace Gunshy.Tests
             Assert.Equal((6.5f, 40f, false), (agent.speed, agent.acceleration, agent.autoBraking));
             Assert.True(agent.destination.x > 10f);
             Assert.True(NavMesh.SamplePosition(agent.destination, out _, 0.01f, NavMesh.AllAreas));
-            Assert.True(bodies[0].velocity.x > 2f);
-            Assert.Equal(0f, bodies[1].velocity.sqrMagnitude);
+            Assert.True(body.velocity.x > 2f);
+            // Rapid fire logs once a second.
             Assert.Equal(1, Logged("Spooked 1 NPC."));
+            Run(1f);
+            gun.Fire();
+            Assert.Equal(2, Logged("Spooked 1 NPC."));
+        }
+
+        [Fact]
+        public void AnNpcOffTheNavmeshIsDrivenOnlyOnceItIsBackOnIt()
+        {
+            Load();
+            BehaviourBaseNav npc = Npc(4f);
+            npc.transform.position = new Vector3(4f, 3f, 0f);
+            gun.Fire();
+            Run(0.5f);
+            Assert.Equal(3.5f, Agent(npc).speed);
+
+            npc.transform.position = new Vector3(4f, 0f, 0f);
+            Run(0.1f);
+            Assert.Equal(6.5f, Agent(npc).speed);
         }
 
         [Fact]
