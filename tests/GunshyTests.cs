@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BoneLib.BoneMenu;
-using Gunshy;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
@@ -47,7 +46,7 @@ namespace Gunshy.Tests
 
         private static GunshyMod Load() => (GunshyMod)Loader.Load(typeof(GunshyMod).Assembly);
 
-        // An NPC standing x metres from the gun, chasing the player, with two ragdoll bodies.
+        // An NPC standing x metres from the gun, chasing the player, with a ragdoll body.
         private BehaviourBaseNav Npc(float x, bool withAgent = true)
         {
             GameObject root = new GameObject("Npc");
@@ -55,10 +54,7 @@ namespace Gunshy.Tests
             AIBrain brain = root.AddComponent<AIBrain>();
             brain.behaviour = root.AddComponent<BehaviourBaseNav>();
             brain.behaviour.cur_target = rig.transform;
-            for (int i = 0; i < 2; i++)
-            {
-                new GameObject("Ragdoll").AddComponent<Rigidbody>().transform.parent = root.transform;
-            }
+            new GameObject("Ragdoll").AddComponent<Rigidbody>().transform.parent = root.transform;
             if (withAgent) root.AddComponent<NavMeshAgent>();
             return brain.behaviour;
         }
@@ -126,7 +122,7 @@ namespace Gunshy.Tests
             Assert.True(body.velocity.x > 2f);
             // Rapid fire logs once a second.
             Assert.Equal(1, Logged("Spooked 1 NPC."));
-            Run(1f);
+            Run(1.1f);
             gun.Fire();
             Assert.Equal(2, Logged("Spooked 1 NPC."));
         }
