@@ -43,15 +43,10 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
-        protected Element(string name, Color color)
-        {
-            Name = name;
-            Color = color;
-        }
+        // The color only tints the control in the game's menu.
+        protected Element(string name, Color color) => Name = name;
 
         public string Name { get; }
-
-        public Color Color { get; }
     }
 
     public class Page : Element
