@@ -25,11 +25,14 @@ namespace BoneLib
     {
         public static RigManager RigManager => UnityEngine.Object.FindObjectsOfType<RigManager>().FirstOrDefault();
 
-        public static Hand LeftHand => RigManager == null ? null : RigManager.leftHand;
+        public static Hand LeftHand => HandOf(RigManager, true);
 
-        public static Hand RightHand => RigManager == null ? null : RigManager.rightHand;
+        public static Hand RightHand => HandOf(RigManager, false);
 
         public static bool HandsExist => LeftHand != null && RightHand != null;
+
+        // The rig is looked up once per call, not once per check.
+        private static Hand HandOf(RigManager rig, bool left) => rig == null ? null : left ? rig.leftHand : rig.rightHand;
 
         // The T on what the hand holds, else null.
         public static T GetComponentInHand<T>(Hand hand) where T : Component

@@ -182,7 +182,11 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
 
         // As in Unity, a vector too short to have a direction becomes zero.
-        public void Normalize() => this = magnitude > 1e-5f ? this * (1f / magnitude) : default;
+        public void Normalize()
+        {
+            float length = magnitude;
+            this = length > 1e-5f ? this * (1f / length) : default;
+        }
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
