@@ -286,6 +286,8 @@ namespace Gunshy
                     originalSpeed = agent != null ? agent.speed : 3.5f,
                     originalAccel = agent != null ? agent.acceleration : 8f,
                     originalBraking = agent == null || agent.autoBraking,
+                    originalAngular = agent != null ? agent.angularSpeed : 120f,
+                    originalStopping = agent != null ? agent.stoppingDistance : 0f,
                     awayFrom = shot,
                     until = until,
                     // Force the first destination straight away.
@@ -313,9 +315,9 @@ namespace Gunshy
             // Setting repathAt to 0 forces a new flee point on the next Drive, which now points
             // away from the latest shot.
             panic.repathAt = 0f;
-            // The original speed, acceleration and braking are read only when the agent is first
-            // found. After ApplyDestination has changed them, re-reading would save the flee
-            // values as the originals.
+            // The original speed, acceleration, braking, turn rate and stopping distance are read
+            // only when the agent is first found. After ApplyDestination has changed them,
+            // re-reading would save the flee values as the originals.
             if (panic.agent == null)
             {
                 panic.agent = FindAgent(behaviour, brain);
@@ -324,6 +326,8 @@ namespace Gunshy
                     panic.originalSpeed = panic.agent.speed;
                     panic.originalAccel = panic.agent.acceleration;
                     panic.originalBraking = panic.agent.autoBraking;
+                    panic.originalAngular = panic.agent.angularSpeed;
+                    panic.originalStopping = panic.agent.stoppingDistance;
                 }
             }
 
@@ -832,6 +836,8 @@ namespace Gunshy
                 agent.speed = panic.originalSpeed;
                 agent.acceleration = panic.originalAccel;
                 agent.autoBraking = panic.originalBraking;
+                agent.angularSpeed = panic.originalAngular;
+                agent.stoppingDistance = panic.originalStopping;
             }
             catch { }
         }
@@ -869,6 +875,8 @@ namespace Gunshy
             public float originalSpeed;
             public float originalAccel;
             public bool originalBraking;
+            public float originalAngular;
+            public float originalStopping;
             public Vector3 awayFrom;
             public Vector3 dest;
             public float until;

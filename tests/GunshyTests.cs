@@ -191,7 +191,7 @@ namespace Gunshy.Tests
             Run(3f);
             Assert.Equal(6.5f, agent.speed);
             Run(1.5f);
-            Assert.Equal((3.5f, 8f, true), (agent.speed, agent.acceleration, agent.autoBraking));
+            Assert.Equal((3.5f, 8f, true, 120f, 0f), (agent.speed, agent.acceleration, agent.autoBraking, agent.angularSpeed, agent.stoppingDistance));
         }
 
         [Fact]
